@@ -1,8 +1,6 @@
 using System;
 
 using brideTor.Models;
-using brideTor.CoreTools;
-using BilderConnector.UI;
 using System.CodeDom.Compiler;
 using System.Windows;
 using System.Dynamic;

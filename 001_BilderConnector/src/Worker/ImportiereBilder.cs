@@ -123,7 +123,7 @@ namespace BilderConnector.Worker
                                 {
                                     // On shutdown the timer is stopped so no new pass starts, and
                                     // the loop is left.
-                                    if (Yanis42.TesteSystemAufShutdown())
+                                    if (Zaltetix.TesteSystemAufShutdown())
                                     {
                                         timerWorker.Stop();
                                         break;
@@ -174,7 +174,7 @@ namespace BilderConnector.Worker
 
                                     // Returns before the due-date UPDATE, so an interrupted source
                                     // keeps its old dates and is picked up again on the next pass.
-                                    if (Yanis42.TesteSystemAufShutdown()) return;
+                                    if (Zaltetix.TesteSystemAufShutdown()) return;
 
                                     // When the disk is full, the loop stops before the UPDATE, so
                                     // this source stays due.
