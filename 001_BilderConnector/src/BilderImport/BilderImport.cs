@@ -192,10 +192,10 @@ namespace BilderConnector.BilderImport
                                                 // default, as counter value. It fetches the
                                                 // unnumbered picture before the numbered series.
                                                 List<QuelleParams> parameters = new List<QuelleParams>() {
-                                                    new QuelleParams("zaehler|" + suffixGanzerParameter, suffix, ParameterType.QueryString),
-                                                    new QuelleParams("gtin", reader["gtin"].ToString(), ParameterType.QueryString),
-                                                    new QuelleParams("artikelnr", reader["artikelnummer_lieferant"].ToString(), ParameterType.QueryString),
-                                                    new QuelleParams("artikelnr|num", new string(reader["artikelnummer_lieferant"].ToString().Where(char.IsDigit).ToArray()), ParameterType.QueryString)
+                                                    new QuelleParams("zaehler|" + suffixGanzerParameter, suffix, ParameterType.UrlSegment),
+                                                    new QuelleParams("gtin", reader["gtin"].ToString(), ParameterType.UrlSegment),
+                                                    new QuelleParams("artikelnr", reader["artikelnummer_lieferant"].ToString(), ParameterType.UrlSegment),
+                                                    new QuelleParams("artikelnr|num", new string(reader["artikelnummer_lieferant"].ToString().Where(char.IsDigit).ToArray()), ParameterType.UrlSegment)
                                                 };                                                
 
                                                 Tuple<int, string> result = HoleBild(quelle, reader, quelle["url"].ToString(), parameters, counter: suffix_counter, suffix_counter: suffix_counter, hash_liste: hash_liste);
@@ -256,10 +256,10 @@ namespace BilderConnector.BilderImport
 
 
                                                     List<QuelleParams> parameters_schleife = new List<QuelleParams>() {
-                                                        new QuelleParams("zaehler|" + suffixGanzerParameter, current_sufix, ParameterType.QueryString),
-                                                        new QuelleParams("gtin", reader["gtin"].ToString(), ParameterType.QueryString),
-                                                        new QuelleParams("artikelnr", reader["artikelnummer_lieferant"].ToString(), ParameterType.QueryString),
-                                                        new QuelleParams("artikelnr|num", new string(reader["artikelnummer_lieferant"].ToString().Where(char.IsDigit).ToArray()), ParameterType.QueryString)
+                                                        new QuelleParams("zaehler|" + suffixGanzerParameter, current_sufix, ParameterType.UrlSegment),
+                                                        new QuelleParams("gtin", reader["gtin"].ToString(), ParameterType.UrlSegment),
+                                                        new QuelleParams("artikelnr", reader["artikelnummer_lieferant"].ToString(), ParameterType.UrlSegment),
+                                                        new QuelleParams("artikelnr|num", new string(reader["artikelnummer_lieferant"].ToString().Where(char.IsDigit).ToArray()), ParameterType.UrlSegment)
                                                     };
 
 
@@ -295,9 +295,9 @@ namespace BilderConnector.BilderImport
                                             else
                                             {
                                                 List<QuelleParams> parameters = new List<QuelleParams>() {
-                                                    new QuelleParams("gtin", reader["gtin"].ToString(), ParameterType.QueryString),
-                                                    new QuelleParams("artikelnr", reader["artikelnummer_lieferant"].ToString(), ParameterType.QueryString),
-                                                    new QuelleParams("artikelnr|num", new string(reader["artikelnummer_lieferant"].ToString().Where(char.IsDigit).ToArray()), ParameterType.QueryString)
+                                                    new QuelleParams("gtin", reader["gtin"].ToString(), ParameterType.UrlSegment),
+                                                    new QuelleParams("artikelnr", reader["artikelnummer_lieferant"].ToString(), ParameterType.UrlSegment),
+                                                    new QuelleParams("artikelnr|num", new string(reader["artikelnummer_lieferant"].ToString().Where(char.IsDigit).ToArray()), ParameterType.UrlSegment)
                                                 };
 
                                                 Tuple<int, string> result = HoleBild(quelle, reader, quelle["url"].ToString(), parameters);
@@ -335,13 +335,13 @@ namespace BilderConnector.BilderImport
 
                                                   
                                                 string url = u;
-                                                // Links starting with "/" get the scheme and host of
-                                                // the source URL. Other relative links are requested
-                                                // as they are.
+                                                // Links starting with "/" get the scheme, host and
+                                                // port of the source URL. Other relative links are
+                                                // requested as they are.
                                                 if (u[0] == '/')                                                
                                                 {
                                                     Uri uri = new Uri(quelle["url"].ToString());
-                                                    url = uri.Scheme + Uri.SchemeDelimiter + uri.Host + u;
+                                                    url = uri.Scheme + Uri.SchemeDelimiter + uri.Authority + u;
                                                 }
 
                                                 Tuple<int, string> result = HoleBild(quelle, reader, url, counter: (int)counter, suffix_counter: suffix_counter);
@@ -464,8 +464,8 @@ namespace BilderConnector.BilderImport
             Uri uri;
             try
             {
-                // The stored path is the full request URI including the added query parameters, so
-                // each counter value has its own bic.bilder row.
+                // The stored path is the full request URI with the placeholders filled in, so each
+                // counter value has its own bic.bilder row.
                 uri = client.BuildUri(request);
 
                 using (var connection_bilderdb = new NpgsqlConnection(DB.ConnectionString))
