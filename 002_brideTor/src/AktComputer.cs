@@ -10,8 +10,11 @@ namespace brideTor {
       public static int Id {
          get {
             using (var connection = new NpgsqlConnection(DB.ConnectionString)) {
-               return connection.ExecuteScalar<int>("INSERT INTO y42.computer (name) VALUES (@name) ON CONFLICT (name) DO NOTHING; " +
-                  "SELECT id FROM y42.computer WHERE name = @name", new { name = Environment.MachineName });
+               // Looked up first, so the insert (and its sequence value) is spent only once.
+               var computer = new { name = Environment.MachineName };
+               return connection.QueryFirstOrDefault<int?>("SELECT id FROM y42.computer WHERE name = @name", computer)
+                  ?? connection.ExecuteScalar<int>("INSERT INTO y42.computer (name) VALUES (@name) " +
+                     "ON CONFLICT (name) DO UPDATE SET name = excluded.name RETURNING id", computer);
             }
          }
       }
