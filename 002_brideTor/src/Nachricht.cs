@@ -4,8 +4,8 @@ using Npgsql;
 namespace brideTor {
    public static class Nachricht {
       /// <summary>
-      /// Stores a message for every member of the recipient group in y42.nachrichten, where the ERP
-      /// shows it. The first argument is an open connection to write through; null opens one.
+      /// Stores one message for the recipient group in y42.nachrichten, where the ERP shows it to
+      /// the group. The first argument is an open connection to write through; null opens one.
       /// </summary>
       public static void SendeNachrichtAnGruppe(NpgsqlConnection verbindung, string absender, string gruppe, string betreff, string text) {
          using (var eigene = verbindung == null ? new NpgsqlConnection(DB.ConnectionString) : null) {
