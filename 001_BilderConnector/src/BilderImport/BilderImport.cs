@@ -420,6 +420,7 @@ namespace BilderConnector.BilderImport
             // milliseconds: "2" becomes 2000. An empty or null value gives "000", which means no
             // pause.
             Thread.Sleep(Convert.ToInt32(reader["import_unterbrechung"]?.ToString() + "000"));
+            request.AddHeader("Accept", "text/html,image/jpg,image/jpeg");
             byte[] data = client.DownloadData(request);
 
 
@@ -451,13 +452,12 @@ namespace BilderConnector.BilderImport
             {
                 format = "png";
             }
+            image.Dispose();
 
             if (format == null)
             {
                 return new Tuple<int, string>(0, null);
             }
-
-            request.AddHeader("Accept", "text/html,image/jpg,image/jpeg");
 
             // schauen ob hash-wert schon vorhanden ist...
             string hash_db = null;
@@ -665,8 +665,8 @@ namespace BilderConnector.BilderImport
                 string timeout = reader["import_unterbrechung"]?.ToString() + "000";
                 Thread.Sleep(Convert.ToInt32(timeout));
             var config = AngleSharp.Configuration.Default.WithDefaultLoader();
-            var context = BrowsingContext.New(config);
-
+            using (var context = BrowsingContext.New(config))
+            {
             string url = reader["url"].ToString();
 
             // Placeholders are replaced in the URL text directly. "{artikelnr|num}" keeps only the
@@ -675,8 +675,8 @@ namespace BilderConnector.BilderImport
             url = url.Replace("{artikelnr|num}", new string(artikel_reader["artikelnummer_lieferant"].ToString().Where(char.IsDigit).ToArray()));
             url = url.Replace("{gtin}", artikel_reader["gtin"].ToString());
 
-            var source = await context.OpenAsync(url);
-
+            using (var source = await context.OpenAsync(url))
+            {
             var bilder = source.QuerySelectorAll(reader["selektor"].ToString());
             string attribut;
 
@@ -690,8 +690,11 @@ namespace BilderConnector.BilderImport
                 attribut = reader["attribut"].ToString();
             }
 
-            // Entries may be empty; the caller skips them.
-            return bilder.Attr(attribut);
+            // Entries may be empty; the caller skips them. The list is read before the page and
+            // its browsing context are disposed.
+            return bilder.Attr(attribut).ToList();
+            }
+            }
             }
             catch
             {
