@@ -37,6 +37,7 @@ namespace BilderConnector.HauptDialog
             timerWorker.Tick += DispatcherTimer_Tick;
             timerWorker.Interval = new TimeSpan(0, 0, 5);
             timerWorker.Start();
+            Closed += (sender, e) => timerWorker.Stop();
         }
         
         private void DispatcherTimer_Tick(object sender, EventArgs e)
@@ -70,7 +71,7 @@ namespace BilderConnector.HauptDialog
                 }
                 tab.SelectedIndex = 1;
                 // Stopped once the result is shown, so polling ends; otherwise it keeps polling
-                // every 5 seconds.
+                // every 5 seconds until the window is closed.
                 timerWorker.Stop();
             }
         }
