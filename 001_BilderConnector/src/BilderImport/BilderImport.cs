@@ -216,7 +216,7 @@ namespace BilderConnector.BilderImport
                                                 // one (2) count as found. suffix_counter advances
                                                 // only then, so file names stay gapless when numbers
                                                 // in the series are missing.
-                                                if ((int)result.Item1 > 0)
+                                                if (result.Item1 > 0)
                                                 {
                                                     anzahlBilder++;
                                                     if (result.Item1 == 2)
@@ -281,7 +281,7 @@ namespace BilderConnector.BilderImport
                                                         hash_liste.Add(result.Item2);
                                                     }
 
-                                                    if ((int)result.Item1 > 0)
+                                                    if (result.Item1 > 0)
                                                     {
                                                         anzahlBilder++;
                                                         if (result.Item1 == 2)
@@ -301,7 +301,7 @@ namespace BilderConnector.BilderImport
                                                 };
 
                                                 Tuple<int, string> result = HoleBild(quelle, reader, quelle["url"].ToString(), parameters);
-                                                if ((int)result.Item1 > 0)
+                                                if (result.Item1 > 0)
                                                 {
                                                     anzahlBilder++;
                                                     if (result.Item1 == 2)
@@ -344,8 +344,8 @@ namespace BilderConnector.BilderImport
                                                     url = uri.Scheme + Uri.SchemeDelimiter + uri.Authority + u;
                                                 }
 
-                                                Tuple<int, string> result = HoleBild(quelle, reader, url, counter: (int)counter, suffix_counter: suffix_counter);
-                                                if ((int)result.Item1 > 0)
+                                                Tuple<int, string> result = HoleBild(quelle, reader, url, counter: counter, suffix_counter: suffix_counter);
+                                                if (result.Item1 > 0)
                                                 {
                                                     anzahlBilder++;
                                                     if (result.Item1 == 2)
@@ -355,7 +355,7 @@ namespace BilderConnector.BilderImport
 
                                                 }
 
-                                                if ((int)result.Item1 > 0)
+                                                if (result.Item1 > 0)
                                                 {
                                                     suffix_counter++;
                                                 }
@@ -662,8 +662,7 @@ namespace BilderConnector.BilderImport
             try
             {
                 // Same pause in seconds as before each picture download.
-                string timeout = reader["import_unterbrechung"]?.ToString() + "000";
-                Thread.Sleep(Convert.ToInt32(timeout));
+                Thread.Sleep(Convert.ToInt32(reader["import_unterbrechung"]?.ToString() + "000"));
             var config = AngleSharp.Configuration.Default.WithDefaultLoader();
             using (var context = BrowsingContext.New(config))
             {
