@@ -15,10 +15,10 @@ namespace BilderConnector.HauptDialog
 			InitializeComponent();
 			UpdateGui(true);
 
-			var Timer = new DispatcherTimer();
-			Timer.Tick += DispatcherUpdateInfo_Tick;
-			Timer.Interval = new TimeSpan(0, 0, 30);
-			Timer.Start();
+			var timer = new DispatcherTimer();
+			timer.Tick += DispatcherUpdateInfo_Tick;
+			timer.Interval = new TimeSpan(0, 0, 30);
+			timer.Start();
 		}
 
 		private void DispatcherUpdateInfo_Tick(object sender, EventArgs e)
@@ -36,26 +36,22 @@ namespace BilderConnector.HauptDialog
 		{
 			imp_g_g.Content = ToInt64(Option.LeseOption("GarrolinConnector.ArtikelImport.Komplett", "gesamt", "0")).ToString("N0");
 			imp_g_s.Content = ToInt64(Option.LeseOption("GarrolinConnector.ArtikelImport.Komplett", "start", "0")).ToString("N0");
-			var zz = Option.LeseOption("GarrolinConnector.ArtikelImport.Komplett", "zeit", "---");
-			if (zz != "---")
+			var zeit = Option.LeseOption("GarrolinConnector.ArtikelImport.Komplett", "zeit", "---");
+			if (zeit != "---")
 			{
-				DateTime z = DateTime.Parse(zz);
-				DateTime lt = z.ToLocalTime();
-				zz = lt.ToString("dd.MM.yyyy\nHH:mm:ss");
+				zeit = DateTime.Parse(zeit).ToLocalTime().ToString("dd.MM.yyyy\nHH:mm:ss");
 			}
-			imp_g_z.Content = zz;
+			imp_g_z.Content = zeit;
 
 			imp_u_g.Content = ToInt64(Option.LeseOption("GarrolinConnector.ArtikelImport.Update", "gesamt", "0")).ToString("N0");
 			imp_u_s.Content = ToInt64(Option.LeseOption("GarrolinConnector.ArtikelImport.Update", "start", "0")).ToString("N0");
-			zz = Option.LeseOption("GarrolinConnector.ArtikelImport.Update", "zeit", "---");
+			zeit = Option.LeseOption("GarrolinConnector.ArtikelImport.Update", "zeit", "---");
 
-			if (zz != "---")
+			if (zeit != "---")
 			{
-				DateTime z = DateTime.Parse(zz);
-				DateTime lt = z.ToLocalTime();
-				zz = lt.ToString("dd.MM.yyyy\nHH:mm:ss");
+				zeit = DateTime.Parse(zeit).ToLocalTime().ToString("dd.MM.yyyy\nHH:mm:ss");
 			}
-			imp_u_z.Content = zz;
+			imp_u_z.Content = zeit;
 		}
 
 		private void ZeigeAnzahl()
@@ -68,8 +64,7 @@ namespace BilderConnector.HauptDialog
 				{
 					try
 					{
-						var a = ToInt32(cmd.ExecuteScalar());
-						anz_marken.Content = a.ToString("N0");
+						anz_marken.Content = ToInt32(cmd.ExecuteScalar()).ToString("N0");
 					}
 					catch
 					{
@@ -82,8 +77,7 @@ namespace BilderConnector.HauptDialog
 				{
 					try
 					{
-						var a = ToInt32(cmd.ExecuteScalar());
-						anz_lieferanten.Content = a.ToString("N0");
+						anz_lieferanten.Content = ToInt32(cmd.ExecuteScalar()).ToString("N0");
 					}
 					catch
 					{
@@ -96,8 +90,7 @@ namespace BilderConnector.HauptDialog
 				{
 					try
 					{
-						var a = ToInt32(cmd.ExecuteScalar());
-						anz_artikel.Content = a.ToString("N0");
+						anz_artikel.Content = ToInt32(cmd.ExecuteScalar()).ToString("N0");
 					}
 					catch
 					{
