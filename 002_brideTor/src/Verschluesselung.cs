@@ -19,9 +19,9 @@ namespace brideTor {
             return "";
          }
          byte[] rohdaten = Encoding.UTF8.GetBytes(clearText);
-         byte[] verschluesselt = Encoding.UTF8.GetBytes(salt);
+         byte[] entropie = Encoding.UTF8.GetBytes(salt);
          // CurrentUser scope means only the same Windows user can decrypt this.
-         byte[] bytesEncrypted = ProtectedData.Protect(rohdaten, verschluesselt, DataProtectionScope.CurrentUser);
+         byte[] bytesEncrypted = ProtectedData.Protect(rohdaten, entropie, DataProtectionScope.CurrentUser);
          return Convert.ToBase64String(bytesEncrypted);
       }
 
@@ -30,9 +30,9 @@ namespace brideTor {
             return "";
          }
          byte[] bytesEncrypted = Convert.FromBase64String(encryptedText);
-         byte[] verschluesselt = Encoding.UTF8.GetBytes(salt);
+         byte[] entropie = Encoding.UTF8.GetBytes(salt);
          try {
-            byte[] rohdaten = ProtectedData.Unprotect(bytesEncrypted, verschluesselt, DataProtectionScope.CurrentUser);
+            byte[] rohdaten = ProtectedData.Unprotect(bytesEncrypted, entropie, DataProtectionScope.CurrentUser);
             return Encoding.UTF8.GetString(rohdaten);
          } catch {
             return "";

@@ -190,16 +190,16 @@ namespace BilderConnector.Worker
                                     {
                                         // A separate connection is opened for the UPDATE because
                                         // the first connection is still busy with the open reader.
-                                        using (var cmd2 = new NpgsqlConnection(DB.ConnectionString))
+                                        using (var connectionUpdate = new NpgsqlConnection(DB.ConnectionString))
                                         {
-                                            cmd2.Open();
+                                            connectionUpdate.Open();
                                     
-                                            using (var cmdUpdate = new NpgsqlCommand(sql, cmd2))
+                                            using (var cmdUpdate = new NpgsqlCommand(sql, connectionUpdate))
                                             {
                                                 cmdUpdate.Parameters.AddWithValue("@id" , Convert.ToInt64(readerQuellen["id"]));
                                                 cmdUpdate.ExecuteNonQuery();
                                             }
-                                            cmd2.Close();
+                                            connectionUpdate.Close();
                                         }
                                     }
                                 }
