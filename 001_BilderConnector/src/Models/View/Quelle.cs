@@ -191,7 +191,7 @@ namespace BilderConnector.Models.View
                     result = quelle.Selektor;
                 }
 
-                return result; ;
+                return result;
             }
         }
 
@@ -219,7 +219,7 @@ namespace BilderConnector.Models.View
                     result = quelle.Serveradresse;
                 }
 
-                return result; ;
+                return result;
             }
         }
         /// <summary>
